@@ -1,0 +1,19 @@
+using UnityEngine;
+using BombermanRift.Util;
+
+namespace BombermanRift.Menu
+{
+    /// <summary>
+    /// Loads the game scene when a Player-tagged object enters the trigger.
+    /// </summary>
+    public class SpecialMenuController : MonoBehaviour
+    {
+        void OnTriggerEnter(Component other)
+        {
+            if (other.gameObject.tag == "Player")
+            {
+                Application.LoadLevel("game");
+            }
+        }
+    }
+}
