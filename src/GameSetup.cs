@@ -225,11 +225,11 @@ namespace BombermanRift
 
         private IEnumerable<Vector3> GetAllFields()
         {
-            // Covers the border row and column at Min but not Max; the Where above keeps crates
-            // off walls and spawns only.
-            for (int x = (int)Min.x; x < Max.x; x++)
+            // Every cell strictly inside the border at Min and Max; the Where above keeps crates
+            // off walls and spawns.
+            for (int x = (int)Min.x + 1; x < Max.x; x++)
             {
-                for (int z = (int)Min.z; z < Max.z; z++)
+                for (int z = (int)Min.z + 1; z < Max.z; z++)
                 {
                     yield return new Vector3(x, 0.5f, z);
                 }
