@@ -71,12 +71,13 @@ namespace BombermanRift.Player
                 State = PlayerState.Idle;
             }
 
+            // GameEnded sets the game-over phase, so the timeout comes after it to show on the clock.
             var ui = GameObject.Find("UI").GetComponent<GameUIController>();
+            ui.GameEnded(Options.Match.Points);
             if (reason == GameEndReason.Timeout)
             {
                 ui.SetTimeOut();
             }
-            ui.GameEnded(Options.Match.Points);
         }
 
         /// <summary>

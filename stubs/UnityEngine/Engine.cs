@@ -30,7 +30,7 @@ namespace UnityEngine
 
         public static string LoadedLevel { get; private set; }
 
-        public static bool QuitRequested { get; internal set; }
+        public static bool QuitRequested { get; set; }
 
         public static IReadOnlyList<GameObject> Objects => objects;
 
