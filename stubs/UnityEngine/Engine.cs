@@ -82,6 +82,7 @@ namespace UnityEngine
             }
             foreach (var b in Behaviours(true))
                 Call(b, "FixedUpdate");
+            Physics.Step();
             foreach (var b in Behaviours(true))
                 Call(b, "Update");
             foreach (var c in coroutines.ToList())

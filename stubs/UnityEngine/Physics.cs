@@ -84,6 +84,28 @@ namespace UnityEngine
             return hitInfo.collider != null;
         }
 
+        /// <summary>
+        /// After FixedUpdate: a body that has come into a trigger, however it moved, and the
+        /// trigger are both told.
+        /// </summary>
+        internal static void Step()
+        {
+            foreach (var body in Engine.Objects.Where(o => o.activeInHierarchy).Select(o => o.rigidbody).Where(b => b != null).ToList())
+            {
+                var self = body.GetComponent<Collider>();
+                var now = self == null || !self.Live ? new HashSet<Collider>()
+                    : Colliders(AllLayers).Where(c => c.isTrigger && c != self && self.Overlaps(body.transform.position, c)).ToHashSet();
+                foreach (var trigger in now.Except(body.triggers))
+                {
+                    foreach (var b in trigger.gameObject.components.OfType<MonoBehaviour>().ToList())
+                        Engine.Call(b, "OnTriggerEnter", self);
+                    foreach (var b in body.gameObject.components.OfType<MonoBehaviour>().ToList())
+                        Engine.Call(b, "OnTriggerEnter", trigger);
+                }
+                body.triggers = now;
+            }
+        }
+
         static float Get(Vector3 v, int axis) => axis == 0 ? v.x : axis == 1 ? v.y : v.z;
 
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers) =>
@@ -97,10 +119,12 @@ namespace UnityEngine
 
     public class Rigidbody : Component
     {
+        [NonSerialized] internal HashSet<Collider> triggers = new HashSet<Collider>();
+
         /// <summary>
         /// Moves the body unless that takes it into a solid collider that it is not inside already;
         /// then it slides along the axis that is free. Bodies do not stop each other, as two
-        /// kinematic bodies in Unity do not. Triggers entered are told, and so is the body.
+        /// kinematic bodies in Unity do not.
         /// </summary>
         public void MovePosition(Vector3 position)
         {
@@ -114,15 +138,6 @@ namespace UnityEngine
                     .First(p => solids.All(c => !self.Overlaps(p, c)));
             }
             transform.position = position;
-            if (self == null || !self.Live)
-                return;
-            foreach (var trigger in Physics.Colliders(Physics.AllLayers).Where(c => c.isTrigger && c != self && self.Overlaps(position, c) && !self.Overlaps(from, c)).ToList())
-            {
-                foreach (var b in trigger.gameObject.components.OfType<MonoBehaviour>().ToList())
-                    Engine.Call(b, "OnTriggerEnter", self);
-                foreach (var b in gameObject.components.OfType<MonoBehaviour>().ToList())
-                    Engine.Call(b, "OnTriggerEnter", trigger);
-            }
         }
     }
 }
