@@ -118,6 +118,8 @@ namespace Example
             var selected = EventSystem.current == null ? null : EventSystem.current.currentSelectedGameObject;
             if (selected != null)
                 s.AppendLine("selected " + selected.name);
+            if (GameObject.Find("SpectatorCam(Clone)") != null)
+                s.AppendLine("watching");
             var setup = GameObject.Find("GameMaster")?.GetComponent<GameSetup>();
             if (setup != null)
                 ShowField(s, setup);
