@@ -104,12 +104,6 @@ namespace UnityEngine
                 LoadLevel(pendingLevel);
         }
 
-        public static void Run(float seconds)
-        {
-            for (int i = 0; i < Math.Round(seconds / FrameTime) && !QuitRequested; i++)
-                Frame();
-        }
-
         /// <summary>Sends a message to every active MonoBehaviour of the scene, as Unity does for network events.</summary>
         internal static void Broadcast(string method, params object[] args)
         {
@@ -194,7 +188,7 @@ namespace UnityEngine
             {
                 foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (f.IsNotSerialized || f.IsInitOnly ||
+                    if (f.IsDefined(typeof(NonSerializedAttribute)) || f.IsInitOnly ||
                         (t.Assembly != typeof(Engine).Assembly && !f.IsPublic && !f.IsDefined(typeof(SerializeField))))
                         continue;
                     var value = f.GetValue(source);

@@ -169,8 +169,6 @@ namespace UnityEngine
         public Coroutine StartCoroutine(IEnumerator routine) => Engine.StartCoroutine(this, routine);
     }
 
-    public enum Space { World, Self }
-
     public class Transform : Component, IEnumerable
     {
         [NonSerialized] internal Transform parentTransform;
@@ -219,19 +217,9 @@ namespace UnityEngine
 
         public Vector3 eulerAngles => rotation.eulerAngles;
 
-        public Vector3 forward => rotation * Vector3.forward;
-
-        public void Rotate(Vector3 eulerAngles, Space relativeTo = Space.Self)
-        {
-            if (relativeTo == Space.Self)
-                localRotation = localRotation * Quaternion.Euler(eulerAngles.x, eulerAngles.y, eulerAngles.z);
-            else
-                rotation = Quaternion.Euler(eulerAngles.x, eulerAngles.y, eulerAngles.z) * rotation;
-        }
+        public void Rotate(Vector3 eulerAngles) => localRotation = localRotation * Quaternion.Euler(eulerAngles.x, eulerAngles.y, eulerAngles.z);
 
         public void LookAt(Vector3 worldPosition) => rotation = Quaternion.LookRotation(worldPosition - position);
-
-        public int childCount => children.Count;
 
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
     }
