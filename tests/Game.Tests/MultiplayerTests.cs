@@ -69,7 +69,7 @@ namespace Game.Tests
         {
             using var host = Host("Ann", "Arena");
             host.Send("press Submit");
-            host.Until("Ann (Player, colour");
+            host.Until(") Alive");
             using var joiner = Joiner("Bob");
             var screen = joiner.Until("watching");
             Assert.DoesNotContain("Bob (Player", screen);
@@ -84,8 +84,7 @@ namespace Game.Tests
             joiner.Until("Waiting for the host");
             host.Until("Bob (Player");
             host.Send("press Submit");
-            var screen = joiner.Until("Bob (Player, colour");
-            screen = joiner.Until(") Alive", 5);
+            var screen = joiner.Until(") Alive");
             Assert.DoesNotContain("Waiting for the host", screen);
             Assert.Equal(2, screen.Split('\n').Count(l => l.Contains(") Alive at")));
         }
@@ -120,11 +119,14 @@ namespace Game.Tests
             using var stays = Joiner("Cid");
             host.Until("Cid (Player");
             using var leaves = Joiner("Bob");
-            stays.Until("Bob (Player");
+            string Spawn(string screen, string name) => screen.Split('\n').First(l => l.Contains(name + " (Player")).Split(" at ")[1];
+            var slot = Spawn(stays.Until("Bob (Player"), "Bob");
             leaves.Send("press Exit", "wait 0.1", "press Submit");
             leaves.Until("scene menu_oculus");
             Assert.DoesNotContain("Bob (Player", host.Until("Cid (Player"));
             Assert.DoesNotContain("Bob (Player", stays.Until("Ann (Player"));
+            using var next = Joiner("Dan");
+            Assert.Equal(slot, Spawn(host.Until("Dan (Player"), "Dan"));
             host.Send("press Exit", "wait 0.1", "press Submit");
             stays.Until("scene menu_oculus");
         }
