@@ -68,7 +68,7 @@ namespace Game.Tests
             Do("wait 20");
             Assert.Contains("[sound] bomb_placed", Output.ToString());
             Assert.True(GameObject.FindGameObjectsWithTag("Crate").Length < crates);
-            Assert.Contains(ais, a => a.transform.position != Private<Vector3>(a, "currentDirection") && Vector3.Distance(a.transform.position, Human.transform.position) > 0);
+            Assert.All(ais.Where(a => a.State == PlayerState.Alive), a => Assert.NotNull(Private<System.Collections.Generic.LinkedList<Field>>(a, "currentPath")));
         }
 
         [Fact]
