@@ -121,26 +121,26 @@ namespace Example
             if (GameObject.Find("SpectatorCam(Clone)") != null)
                 s.AppendLine("watching");
             var setup = GameObject.Find("GameMaster")?.GetComponent<GameSetup>();
+            var players = GameObject.FindGameObjectsWithTag("Player").Select(p => p.GetComponent<AbstractPlayerController>()).Where(p => p != null).ToList();
             if (setup != null)
-                ShowField(s, setup);
-            return s.ToString();
-        }
-
-        static void ShowField(StringBuilder s, GameSetup setup)
-        {
-            var players = GameObject.FindGameObjectsWithTag("Player").Select(p => p.GetComponent<AbstractPlayerController>()).ToList();
-            for (int z = (int)setup.Max.z; z >= (int)setup.Min.z; z--)
-            {
-                for (int x = (int)setup.Min.x; x <= (int)setup.Max.x; x++)
-                    s.Append(Tile(x, z, players));
-                s.AppendLine();
-            }
+                ShowField(s, setup, players);
             for (int i = 0; i < players.Count; i++)
             {
                 var p = players[i];
                 var points = p.Info != null && BombermanRift.Util.Options.Match.Points.TryGetValue(p.Info, out var n) ? n : 0;
                 s.AppendLine(string.Format("player {0} {1} ({2}, colour {3}) {4} at {5} points {6}",
                     i + 1, p.Info?.Name, p.Info?.PlayerType, p.Info?.ColorIndex, p.State, p.transform.position, points));
+            }
+            return s.ToString();
+        }
+
+        static void ShowField(StringBuilder s, GameSetup setup, System.Collections.Generic.List<AbstractPlayerController> players)
+        {
+            for (int z = (int)setup.Max.z; z >= (int)setup.Min.z; z--)
+            {
+                for (int x = (int)setup.Min.x; x <= (int)setup.Max.x; x++)
+                    s.Append(Tile(x, z, players));
+                s.AppendLine();
             }
         }
 

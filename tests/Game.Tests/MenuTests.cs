@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Reflection;
 using BombermanRift.Player;
 using BombermanRift.Util;
 using UnityEngine;

@@ -17,14 +17,12 @@ namespace Game.Tests
     public static class Play
     {
         public static StringWriter Output;
-        public static string Home;
 
         static Play() => Scenes.Register();
 
         public static void Fresh(int seed = 1)
         {
-            Home = Directory.CreateTempSubdirectory("game-test").FullName;
-            Environment.SetEnvironmentVariable("HOME", Home);
+            Environment.SetEnvironmentVariable("HOME", Directory.CreateTempSubdirectory("game-test").FullName);
             Reload(seed);
         }
 

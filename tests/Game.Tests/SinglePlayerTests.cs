@@ -133,7 +133,7 @@ namespace Game.Tests
             human.DropBomb(new Vector3(0, 0.4f, 2));
             Do("wait 3.1");
             Assert.Equal(PlayerState.Alive, human.State);
-            Assert.Null(Named("DeathMessage").GetComponent<Text>().text is "" ? null : "a death");
+            Assert.Equal("", Named("DeathMessage").GetComponent<Text>().text);
         }
 
         [Fact]
