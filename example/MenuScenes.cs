@@ -22,7 +22,7 @@ namespace Example
 
         static void Menu()
         {
-            EventSystemObject();
+            var events = EventSystemObject();
             var cameras = Make("MenuController").AddComponent<MenuController>();
             cameras.NormalCamera = Make("NormalCamera");
             cameras.RiftCamera = Make("RiftCamera");
@@ -36,7 +36,7 @@ namespace Example
 
             menu.MainPanel = Panel("MainPanel", c, true);
             var main = menu.MainPanel.transform;
-            menu.FocusMain = Button("Singleplayer", main, menu.ShowSingleplayer).gameObject;
+            menu.FocusMain = events.firstSelectedGameObject = Button("Singleplayer", main, menu.ShowSingleplayer).gameObject;
             Button("Multiplayer", main, menu.ShowMultiplayer);
             Button("Options", main, menu.ShowOptions);
             Button("About", main, menu.ShowAbout);

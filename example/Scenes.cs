@@ -66,7 +66,7 @@ namespace Example
             return o;
         }
 
-        static void EventSystemObject() => Make("EventSystem").AddComponent<EventSystem>();
+        static EventSystem EventSystemObject() => Make("EventSystem").AddComponent<EventSystem>();
 
         static GameObject BombPrefab()
         {

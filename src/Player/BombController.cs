@@ -76,7 +76,9 @@ namespace BombermanRift.Player
                 Network.Destroy(gameObject);
             }
 
-            foreach (var target in hit)
+            // Crates and players are hit before the bombs are set off, so that a chained bomb
+            // does not find a player that this explosion has already sent back to a spawn point.
+            foreach (var target in hit.OrderBy(t => t.tag == "Bomb"))
             {
                 target.SendMessage("HitByExplosion", Properties);
             }

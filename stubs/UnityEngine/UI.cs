@@ -55,7 +55,11 @@ namespace UnityEngine.EventSystems
 
         public GameObject currentSelectedGameObject { get; private set; }
 
+        public GameObject firstSelectedGameObject;
+
         void Awake() => current = this;
+
+        void Start() => SetSelectedGameObject(firstSelectedGameObject, null);
 
         public void SetSelectedGameObject(GameObject selected, BaseEventData pointer) => currentSelectedGameObject = selected;
     }

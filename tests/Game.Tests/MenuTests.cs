@@ -20,6 +20,7 @@ namespace Game.Tests
         {
             Fresh();
             Start("menu");
+            Assert.Equal("Singleplayer", Selected);
             Assert.True(Named("RiftCamera").activeSelf && !Inactive("NormalCamera").activeSelf);
             Assert.Equal(RenderMode.WorldSpace, Named("Menu").GetComponent<Canvas>().renderMode);
             Do("click Singleplayer");

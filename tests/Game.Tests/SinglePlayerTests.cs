@@ -142,8 +142,10 @@ namespace Game.Tests
             var human = Match(2, lives: 2);
             var ai = All<AIController>().Single();
             ai.Speed = 0;
+            ClearField();
             human.transform.position = new Vector3(human.transform.position.x, 0.5f, human.transform.position.z);
-            ai.DropBomb(human.transform.position);
+            ai.DropBomb(human.transform.position + Vector3.left);
+            ai.DropBomb(human.transform.position + 2 * Vector3.left);
             Do("wait 3.1");
             Assert.Equal($"<color=#{Hex(human.Info)}>Player</color> was killed by <color=#{Hex(ai.Info)}>{ai.Info.Name}</color>",
                 Named("DeathMessage").GetComponent<Text>().text);
