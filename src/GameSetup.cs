@@ -36,6 +36,7 @@ namespace BombermanRift
 
         private Dictionary<string, PlayerMode> modes =
             new Dictionary<string, PlayerMode>();
+        private Dictionary<string, Vector3> spawnPoints = new Dictionary<string, Vector3>();
 
         internal static event System.Action OptionsUpdated;
 
@@ -263,8 +264,9 @@ namespace BombermanRift
         {
             if (Network.isServer)
             {
-                // Late joiners and joiners with no free spawn point become spectators.
-                if (Options.Match.GameRunning || (allocatedSpawnPoints >= spawnPointLocations.Count))
+                // Late joiners, joiners with no free spawn point and joiners past the match's
+                // player slots (the host's included) become spectators.
+                if (Options.Match.GameRunning || (allocatedSpawnPoints >= spawnPointLocations.Count) || allocatedSpawnPoints >= Options.Match.PlayerSlots)
                 {
                     networkView.RPC("Spectate", player);
 
@@ -276,6 +278,7 @@ namespace BombermanRift
                 {
                     networkView.RPC("SpawnAt", player, spawnPointLocations[allocatedSpawnPoints++]);
                     modes.Add(player.guid, PlayerMode.Player);
+                    spawnPoints.Add(player.guid, spawnPointLocations[allocatedSpawnPoints - 1]);
                 }
 
                 // Sent to spectators and players alike so every client runs with the host's match
@@ -299,9 +302,11 @@ namespace BombermanRift
 
             if (modes.ContainsKey(player.guid) && modes[player.guid] == PlayerMode.Player)
             {
-                // Steps the counter back so the next joiner reuses a slot; the joiner takes the
-                // last index handed out, not necessarily the one that was freed.
-                allocatedSpawnPoints--;
+                // The freed point trades places with the last one handed out and the counter steps
+                // back onto it, so the next joiner gets the point that was freed.
+                var freed = spawnPointLocations.IndexOf(spawnPoints[player.guid]);
+                spawnPointLocations[freed] = spawnPointLocations[--allocatedSpawnPoints];
+                spawnPointLocations[allocatedSpawnPoints] = spawnPoints[player.guid];
             }
         }
 

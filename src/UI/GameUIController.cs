@@ -52,6 +52,11 @@ namespace BombermanRift.UI
             GameSetup.OptionsUpdated += InitUI;
         }
 
+        void OnDestroy()
+        {
+            GameSetup.OptionsUpdated -= InitUI;
+        }
+
         private void InitUI()
         {
             if (Options.Match.SinglePlayer)

@@ -209,6 +209,8 @@ namespace UnityEngine
             {
                 foreach (var o in Tree(go))
                 {
+                    foreach (var b in o.components.OfType<MonoBehaviour>().Where(b => b.awoken).ToList())
+                        Call(b, "OnDestroy");
                     o.destroyed = true;
                     o.components.ForEach(c => c.destroyed = true);
                     objects.Remove(o);

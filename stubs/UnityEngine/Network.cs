@@ -443,12 +443,15 @@ namespace UnityEngine
             }
             peer.player = new NetworkPlayer { index = ++lastPlayer, guid = Guid.NewGuid().ToString("N") };
             Write(peer, new Msg { kind = 'W', view = peer.player.index, name = peer.player.guid });
-            foreach (var m in buffer)
+            // The server's OnPlayerConnected speaks to the new peer before what is buffered, so
+            // that its options come before a running match's StartGame.
+            var replay = buffer.ToList();
+            clients.Add(peer);
+            Engine.Broadcast("OnPlayerConnected", peer.player);
+            foreach (var m in replay)
                 Write(peer, m);
             foreach (var v in views.Values.Where(v => v != null && v.viewID.id > IdsPerPlayer).ToList())
                 SendTransform(v, peer);
-            clients.Add(peer);
-            Engine.Broadcast("OnPlayerConnected", peer.player);
         }
 
         static void Lost(Peer peer, bool told)

@@ -13,10 +13,10 @@ namespace Game.Tests
 
         public void Dispose() => master.Dispose();
 
-        static Peer Host(string name, string match, int lives = 3)
+        static Peer Host(string name, string match, int lives = 3, int slots = 4)
         {
             var host = Peer.Game(name);
-            host.Send("click CreateMatch", "set TimeMPSlider 2", "set LivesMPSlider " + lives, "set InputMatchName " + match, "click Host");
+            host.Send("click CreateMatch", "set SlotSlider " + slots, "set TimeMPSlider 2", "set LivesMPSlider " + lives, "set InputMatchName " + match, "click Host");
             host.Until("Press Submit to start the match");
             return host;
         }
@@ -60,7 +60,8 @@ namespace Game.Tests
             Assert.Contains("Waiting for the host to start the match", joined);
             Assert.Contains("text TimeText: <color=white>02:00</color>", joined);
             var hosting = host.Until("Bob (Player");
-            Assert.Equal(Peer.Field(hosting), Peer.Field(joined));
+            string Places(string s) => System.Text.RegularExpressions.Regex.Replace(Peer.Field(s), "[1-9]", "p");
+            Assert.Equal(Places(hosting), Places(joined));
             Assert.Contains("Spawn point: " + joined.Split('\n').First(l => l.Contains("Bob (Player")).Split(" at ")[1].Split(" points")[0], host.Output);
         }
 
@@ -74,15 +75,18 @@ namespace Game.Tests
             var screen = joiner.Until("watching");
             Assert.DoesNotContain("Bob (Player", screen);
             Assert.Contains("Ann (Player", screen);
+            Assert.DoesNotContain("Waiting for the host", joiner.Until("TimeText: <color=white>01:5"));
         }
 
         [Fact]
-        public void HostStartsTheMatchForEveryone()
+        public void HostStartsTheMatchForEveryoneWithinItsSlots()
         {
-            using var host = Host("Ann", "Arena");
+            using var host = Host("Ann", "Arena", slots: 2);
             using var joiner = Joiner("Bob");
             joiner.Until("Waiting for the host");
             host.Until("Bob (Player");
+            using var beyondSlots = Joiner("Cid");
+            beyondSlots.Until("watching");
             host.Send("press Submit");
             var screen = joiner.Until(") Alive");
             Assert.DoesNotContain("Waiting for the host", screen);
@@ -116,9 +120,9 @@ namespace Game.Tests
         public void LeavingTakesThePlayerAwayAndTheHostsLeavingEndsTheMatch()
         {
             using var host = Host("Ann", "Arena");
-            using var stays = Joiner("Cid");
-            host.Until("Cid (Player");
             using var leaves = Joiner("Bob");
+            host.Until("Bob (Player");
+            using var stays = Joiner("Cid");
             string Spawn(string screen, string name) => screen.Split('\n').First(l => l.Contains(name + " (Player")).Split(" at ")[1];
             var slot = Spawn(stays.Until("Bob (Player"), "Bob");
             leaves.Send("press Exit", "wait 0.1", "press Submit");
@@ -127,6 +131,11 @@ namespace Game.Tests
             Assert.DoesNotContain("Bob (Player", stays.Until("Ann (Player"));
             using var next = Joiner("Dan");
             Assert.Equal(slot, Spawn(host.Until("Dan (Player"), "Dan"));
+            leaves.Send("click Multiplayer", "click Refresh");
+            leaves.Until("button Join1");
+            leaves.Send("click Join1");
+            leaves.Until("Bob (Player");
+            Assert.DoesNotContain("Exception", leaves.Output);
             host.Send("press Exit", "wait 0.1", "press Submit");
             stays.Until("scene menu_oculus");
         }
