@@ -266,7 +266,7 @@ namespace BombermanRift
             {
                 // Late joiners, joiners with no free spawn point and joiners past the match's
                 // player slots (the host's included) become spectators.
-                if (Options.Match.GameRunning || (allocatedSpawnPoints >= spawnPointLocations.Count) || allocatedSpawnPoints >= Options.Match.PlayerSlots)
+                if (Options.Match.GameRunning || (allocatedSpawnPoints >= spawnPointLocations.Count) || (allocatedSpawnPoints >= Options.Match.PlayerSlots))
                 {
                     networkView.RPC("Spectate", player);
 
