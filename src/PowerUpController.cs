@@ -32,7 +32,7 @@ namespace BombermanRift
             this.transform.Rotate (new Vector3 (0, 30, 0) * Time.deltaTime);
         }
 
-        private void OnTriggerEnter(Component other)
+        private void OnTriggerEnter(Collider other)
         {
             // Only the single-player instance or the network server decides pickups, so a client
             // never grants a power-up on its own.

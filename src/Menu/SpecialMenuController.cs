@@ -8,7 +8,7 @@ namespace BombermanRift.Menu
     /// </summary>
     public class SpecialMenuController : MonoBehaviour
     {
-        void OnTriggerEnter(Component other)
+        void OnTriggerEnter(Collider other)
         {
             if (other.gameObject.tag == "Player")
             {

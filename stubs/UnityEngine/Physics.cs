@@ -98,12 +98,24 @@ namespace UnityEngine
                 foreach (var trigger in now.Except(body.triggers))
                 {
                     foreach (var b in trigger.gameObject.components.OfType<MonoBehaviour>().ToList())
-                        Engine.Call(b, "OnTriggerEnter", self);
+                        Enter(b, self);
                     foreach (var b in body.gameObject.components.OfType<MonoBehaviour>().ToList())
-                        Engine.Call(b, "OnTriggerEnter", trigger);
+                        Enter(b, trigger);
                 }
                 body.triggers = now;
             }
+        }
+
+        /// <summary>
+        /// As in Unity, a handler whose parameter is not a Collider is not called.
+        /// </summary>
+        static void Enter(MonoBehaviour b, Collider other)
+        {
+            var m = b.GetType().GetMethod("OnTriggerEnter", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
+            if (m != null && m.GetParameters().Any(p => p.ParameterType != typeof(Collider)))
+                Debug.Log("Script error: OnTriggerEnter takes a Collider; the message is ignored.");
+            else
+                Engine.Call(b, "OnTriggerEnter", other);
         }
 
         static float Get(Vector3 v, int axis) => axis == 0 ? v.x : axis == 1 ? v.y : v.z;
