@@ -360,8 +360,8 @@ namespace BombermanRift
 
             Options.Match.Points.Clear ();
             Options.Match.GameRunning = true;
-            // Marks the match start for the timeout check in Update; the field stays -1 until then
-            // so no timeout fires.
+            // Marks the match start for the timeout check in Update; the field is -1 before then,
+            // and again once the timeout has fired, so the timeout fires once.
             gameStartedAt = Time.time;
 
             foreach(GameObject g in GameObject.FindGameObjectsWithTag("Player"))
@@ -391,6 +391,7 @@ namespace BombermanRift
                Time.time - gameStartedAt > Options.Match.GameDuration)
             {
                 EndGame();
+                gameStartedAt = -1;
             }
         }
     }

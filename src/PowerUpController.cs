@@ -67,10 +67,11 @@ namespace BombermanRift
             myAudio.clip = PickUpAudioClip;
 			// Full volume in single player or for the owner of this view, 0.7 for everyone else.
 			myAudio.volume = Options.Match.SinglePlayer || networkView.isMine ? 1.0f : 0.7f;
-			Instantiate (myGameObject, position, Quaternion.identity);
-			myAudio.Play ();
+			GameObject clone = (GameObject)Instantiate (myGameObject, position, Quaternion.identity);
+			Destroy (myGameObject);
+			clone.GetComponent<AudioSource> ().Play ();
 			// The temporary audio object lives exactly as long as the clip.
-			Destroy (myGameObject, PickUpAudioClip.length);
+			Destroy (clone, PickUpAudioClip.length);
 		}
     }
 }

@@ -345,6 +345,7 @@ namespace BombermanRift.AI
         /// </summary>
         private void FindEnemies()
         {
+            target = null;
             foreach (var player in GameObject.FindGameObjectsWithTag("Player"))
             {
                 if (player != gameObject && player.GetComponent<AbstractPlayerController>().State == PlayerState.Alive)

@@ -148,9 +148,9 @@ namespace BombermanRift.Menu
             VolumeSlider.value = Options.Local.Volume;
             SetVolumeIndicator(Options.Local.Volume);
 
-            ColorSlider.value = Options.Local.Color;
             // Bounded by the colour table so SetColorImage never indexes past its end.
             ColorSlider.maxValue = (Options.Local.FancyColors.Length - 1);
+            ColorSlider.value = Options.Local.Color;
             SetColorImage(Options.Local.Color);
             
             SensitivitySlider.value = Options.Local.ControllerSensitivity;

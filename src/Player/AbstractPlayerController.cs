@@ -61,8 +61,8 @@ namespace BombermanRift.Player
         }
 
         /// <summary>
-        /// Called for every player on every peer, and every frame after a timeout, so it only
-        /// stops the player and hands the result to this peer's UI, which shows it once.
+        /// Called for every player on every peer, so it only stops the player and hands the
+        /// result to this peer's UI, which shows it once.
         /// </summary>
         public void EndGame(GameEndReason reason)
         {

@@ -72,6 +72,19 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void AiTurnsToALiveEnemyOnceItsNearerTargetIsOut()
+        {
+            var human = Match(3, lives: 1, seed: 2);
+            Do("wait 0.3");
+            var hunter = All<AIController>().First(a => Private<GameObject>(a, "target") == human.gameObject);
+            var other = All<AIController>().Single(a => a != hunter);
+            human.SendMessage("HitByExplosion", new BombProperties(other.Info));
+            Do("wait 0.3");
+            Assert.Equal(PlayerState.Dead, human.State);
+            Assert.Equal(other.gameObject, Private<GameObject>(hunter, "target"));
+        }
+
+        [Fact]
         public void HumanWalksTurnsIsStoppedByWallsAndDropsBombs()
         {
             var human = Match(1);
@@ -130,6 +143,7 @@ namespace Game.Tests
             Do("wait 0.02", "hold Vertical 1", "wait 0.7", "hold Vertical 0");
             Assert.Empty(All<PowerUpController>());
             Assert.Contains("[sound] powerup_pickup", Output.ToString());
+            Assert.Equal(new Vector3(0, 0.5f, 2), All<AudioSource>().Single(a => a.clip.name == "powerup_pickup").transform.position);
             human.DropBomb(new Vector3(0, 0.4f, 2));
             Do("wait 3.1");
             Assert.Equal(PlayerState.Alive, human.State);
@@ -178,6 +192,7 @@ namespace Game.Tests
             Start("game");
             Do("wait 8.3");
             Assert.Equal("Time's up!", Named("TimeText").GetComponent<Text>().text);
+            Assert.Equal(-1, Private<float>(Setup, "gameStartedAt"));
             Assert.NotNull(Named("ScoreBoard"));
             Assert.Equal(4, All<Text>().Count(t => t.name == "TextName"));
             Do("press Exit", "wait 0.02");
