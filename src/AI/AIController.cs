@@ -217,17 +217,17 @@ namespace BombermanRift.AI
 
                 // The first matching collider decides. A bomb seen here starts run mode without
                 // this AI having dropped it.
-                foreach (var players in Physics.OverlapSphere(transform.position, BombDropDistance))
+                foreach (var nearby in Physics.OverlapSphere(transform.position, BombDropDistance))
                 {
-                    if (players.tag == "Player" && players.gameObject != gameObject)
+                    if (nearby.tag == "Player" && nearby.gameObject != gameObject)
                     {
                         DropBomb();
                         return Flee();
                     }
-                    else if (players.tag == "Bomb")
+                    else if (nearby.tag == "Bomb")
                     {
                         bombPlacedAt = Time.time;
-                        bombPosition = players.transform.position;
+                        bombPosition = nearby.transform.position;
                         return Flee();
                     }
                 }
@@ -321,11 +321,11 @@ namespace BombermanRift.AI
         /// </summary>
         private int GetCost(Field next)
         {
-            foreach (var target in Physics.OverlapSphere((Vector3)next, bombY))
+            foreach (var obstacle in Physics.OverlapSphere((Vector3)next, bombY))
             {
-                if (target.tag == "Wall")
+                if (obstacle.tag == "Wall")
                     return (int)1e6;
-                if (target.tag == "Crate")
+                if (obstacle.tag == "Crate")
                     return 7;
 
             }
@@ -411,7 +411,7 @@ namespace BombermanRift.AI
 
                 float differenceX = Math.Abs(transform.position.x - bombPosition.Value.x);
                 float differenceZ = Math.Abs(transform.position.z - bombPosition.Value.z);
-                int ignoreBombMask;
+                int layerMask;
 
                 if (differenceX >= 1f && differenceZ >= 1f)
                 {
@@ -424,7 +424,7 @@ namespace BombermanRift.AI
                 if (differenceX < bombSafeRadius && differenceZ < bombSafeRadius)
                 {
                     possibleDirections = cardinalDirections;
-                    ignoreBombMask = ignoreBombsMask;
+                    layerMask = ignoreBombsMask;
                 }
                 else
                 {
@@ -433,7 +433,7 @@ namespace BombermanRift.AI
                         constrainedDirection,
                         new Vector3(Mathf.Sign(fleeDirection.z) * constrainedDirection.z, 0, Mathf.Sign(fleeDirection.x) * constrainedDirection.x)
                     };
-                    ignoreBombMask = ~(1 << 2);
+                    layerMask = ~(1 << 2);
                 }
 
                 RaycastHit raycast;
@@ -442,11 +442,11 @@ namespace BombermanRift.AI
                 // Takes the first direction clear for 10 units. Failing that, it takes the one
                 // whose non-bomb obstacle is farthest, provided it is more than 0.5 away.
                 // Otherwise it stands still.
-                foreach (var direcion in possibleDirections)
+                foreach (var direction in possibleDirections)
                 {
-                    if (!Physics.Raycast(transform.position, direcion, out raycast, 10, ignoreBombMask))
+                    if (!Physics.Raycast(transform.position, direction, out raycast, 10, layerMask))
                     {
-                        return direcion;
+                        return direction;
                     }
                     else
                     {
@@ -455,7 +455,7 @@ namespace BombermanRift.AI
                             if (raycast.distance > distanceFromObject && raycast.distance > 0.5f)
                             {
                                 distanceFromObject = raycast.distance;
-                                bestDirection = direcion;
+                                bestDirection = direction;
                             }
                         }
                     }
