@@ -330,13 +330,13 @@ namespace BombermanRift.Menu
             SlotIndicator.text = slots.ToString();
         }
 
-        private void HandleTimeStuff(float time, Text TimeIndicator)
+        private void HandleTimeStuff(float time, Text indicator)
         {
             // Zero or less means unlimited and is stored as -60 seconds, which Update treats as no
             // limit.
             if (time <= 0)
             {
-                TimeIndicator.text = "∞";
+                indicator.text = "∞";
                 time = -1f;
             }
             else
@@ -345,16 +345,16 @@ namespace BombermanRift.Menu
                 if (time < 1)
                     time = 1;
 
-                TimeIndicator.text = ((int)time).ToString() + "min";
+                indicator.text = ((int)time).ToString() + "min";
             }
 
             // The cast truncates before scaling. Example: 2.7 minutes becomes 120 seconds.
             Options.Match.GameDuration = (int)time * 60;
         }
 
-        private void SetLivesIndicator(int lives, Text LivesIndicator)
+        private void SetLivesIndicator(int lives, Text indicator)
         {
-            LivesIndicator.text = lives.ToString();
+            indicator.text = lives.ToString();
         }
 
         private void SetColorImage(int color)

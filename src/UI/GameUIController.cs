@@ -89,7 +89,7 @@ namespace BombermanRift.UI
             }
 
             // Larger text in the headset view.
-            DeathMessageText.GetComponent<Text>().fontSize = Options.Local.UseOculus ? 40 : 20;
+            DeathMessageText.fontSize = Options.Local.UseOculus ? 40 : 20;
         }
 
         // Update is called once per frame
